@@ -41,7 +41,7 @@ namespace KNmValpeWCF
 
         static SqliteConnection Connect()
         {
-            var connection = new SqliteConnection("Data Source=" + Database);
+            var connection = new SqliteConnection("Data Source=" + Database + ";Enlist=false");
             connection.Open();
             return connection;
         }
