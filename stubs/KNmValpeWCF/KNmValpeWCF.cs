@@ -77,9 +77,14 @@ namespace KNmValpeWCF
             return writer.ToString();
         }
 
+        static string Quote(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+
         static string Table(string name)
         {
-            return "SELECT * FROM \"" + name.Replace("\"", "\"\"") + "\"";
+            return "SELECT * FROM " + Quote(name);
         }
 
         void SignedIn()
@@ -149,7 +154,7 @@ namespace KNmValpeWCF
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             SignedIn();
-            return Xml(Query("PRAGMA table_info(\"" + ProviderName.Replace("\"", "\"\"") + "\")"));
+            return Xml(Query("PRAGMA table_info(" + Quote(ProviderName) + ")"));
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
