@@ -44,8 +44,8 @@ namespace KNmValpeBD
             // called, both are null and the wrapper gets null arguments.
             Set_Appserver(g_valueA, g_valueB);
             // Replays the login with the payload saved by the last ProgramLogin call, so a
-            // reconnect restores the server session. A result of 1 means login failed, and the
-            // server's error text becomes the COM error.
+            // reconnect restores the server session. A result of 1 means login failed or could not
+            // be sent, and its error text becomes the COM error.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -355,20 +355,20 @@ namespace KNmValpeBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                // Communication failures and timeouts during login are not thrown. They return 0
+                // Communication failures and timeouts during login are not thrown. They return 1
                 // with the exception text in p_txtError and 0 in p_data_out, so InicializaServer
-                // only throws when the server itself answers 1.
+                // throws them as it does a login the server refuses.
                 p_data_out = 0;
                 p_txtError = ex.Message;
 
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
 
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -235,7 +235,7 @@ public class KNmValpeTests : IDisposable
     }
 
     [Fact]
-    public void AfterADroppedSession_ARefusedReplayGivesTheServersText_AndLoginAnswersZero()
+    public void AfterADroppedSession_ARefusedReplayGivesTheServersText_AndAFailedLoginAnswersOne()
     {
         var component = SignIn();
         object data;
@@ -245,7 +245,7 @@ public class KNmValpeTests : IDisposable
         var ex = Assert.Throws<COMException>(() => Table(component, "Salidas"));
         Assert.Equal("Usuario no informado", ex.Message);
         Restart();
-        Assert.Equal(0, component.ProgramLogin(new object[] { "ana" }, out data, out error));
+        Assert.Equal(1, component.ProgramLogin(new object[] { "ana" }, out data, out error));
         Assert.Equal(0, data);
         Assert.NotEmpty(error);
     }
