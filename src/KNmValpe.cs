@@ -104,21 +104,12 @@ namespace KNmValpeBD
                 }
             }
 
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
-                // A timeout also triggers a reconnect and one retry here. Most other operations
-                // just report the inactivity message on a timeout.
+                // After a timeout the server may already have applied the delta, so it is not sent
+                // again: the session is restored and the inactivity message is reported.
                 InicializaServer();
-                kResult = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (kResult == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return kResult;
-                }
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -583,16 +574,12 @@ namespace KNmValpeBD
 
                 return intSal;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
+                // The server may already have run the statement, so it is not run again: the
+                // session is restored and the inactivity message is reported.
                 InicializaServer();
-                object[] arrIn = (object[])pDataIN;
-
-                object[] arrToO;
-                int intSal = com.EjecutarSQL(arrIn, out arrToO, out pStError);
-                pDataOUT = arrToO;
-
-                return intSal;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -226,11 +226,17 @@ public class KNmValpeTests : IDisposable
         delta.Columns.Add("Id", typeof(long));
         delta.Rows.Add(5L);
         int errors;
+        // Under Mono the first call after a restart times out: an update or a statement that timed
+        // out is reported, not sent again, and the restored session takes the next call.
+        var ex = Assert.Throws<COMException>(() => component.AS_ApplyUpdates("T", DiffGram(delta), -1, out errors, ref owner));
+        Assert.Contains("El tiempo de inactividad ha sido superado", ex.Message);
         Assert.Equal(DBNull.Value, component.AS_ApplyUpdates("T", DiffGram(delta), -1, out errors, ref owner));
         Restart();
+        ex = Assert.Throws<COMException>(() => Sql(component, "INSERT INTO T VALUES (6)"));
+        Assert.Contains("El tiempo de inactividad ha sido superado", ex.Message);
         Assert.Equal(4, Sql(component, "SELECT * FROM T").Rows.Count);
         Restart();
-        var ex = Assert.Throws<COMException>(() => component.AS_GetProviderNames());
+        ex = Assert.Throws<COMException>(() => component.AS_GetProviderNames());
         Assert.Contains("El tiempo de inactividad ha sido superado", ex.Message);
     }
 
