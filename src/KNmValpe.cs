@@ -57,8 +57,10 @@ namespace KNmValpeBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call replaces the channel without closing the old one. The two values are kept
-            // so InicializaServer can rebuild the same connection later.
+            // Each call aborts the channel it replaces, often faulted by then. The two values are
+            // kept so InicializaServer can rebuild the same connection later.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<KNmValpeBD.ServiceReference.IKNmValpeWCF>(valueA, valueB).Channel;
         }
 
@@ -598,8 +600,8 @@ namespace KNmValpeBD
         public void Dispose()
         {
             // A faulted WCF channel cannot be closed cleanly, because Close would throw, so it is
-            // aborted. Only the current channel is released; channels replaced by earlier
-            // reconnects are not closed here.
+            // aborted. Only the current channel is released here; Set_Appserver aborted the ones
+            // it replaced.
             if (com != null)
             {
                 if (((IClientChannel)com).State == CommunicationState.Faulted)
