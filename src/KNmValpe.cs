@@ -24,8 +24,8 @@ namespace KNmValpeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// User-facing inactivity text, in Spanish, used in place of the exception message on
         /// timeouts and on some communication failures.
@@ -42,7 +42,7 @@ namespace KNmValpeBD
         {
             // Rebuilds the channel from the values last passed to Set_Appserver; if it was never
             // called, both are null and the wrapper gets null arguments.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // Replays the login with the payload saved by the last ProgramLogin call, so a
             // reconnect restores the server session. A result of 1 means login failed or could not
             // be sent, and its error text becomes the COM error.
@@ -53,15 +53,15 @@ namespace KNmValpeBD
         }
         #endregion
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            // Each call aborts the channel it replaces, often faulted by then. The two values are
-            // kept so InicializaServer can rebuild the same connection later.
+            g_host = host;
+            g_port = port;
+            // Each call aborts the channel it replaces, often faulted by then. The host and
+            // port are kept so InicializaServer can rebuild the same connection later.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<KNmValpeBD.ServiceReference.IKNmValpeWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<KNmValpeBD.ServiceReference.IKNmValpeWCF>(host, port).Channel;
         }
 
         #region IAppServer Members
@@ -619,7 +619,7 @@ namespace KNmValpeBD
 
     public interface IKNmValpe
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

@@ -3,16 +3,16 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens a session channel of T to the application server at net.tcp://valueA:valueB/KNmValpeWCF.
+    /// Opens a session channel of T to the application server at net.tcp://host:port/KNmValpeWCF.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmValpeWCF"));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/KNmValpeWCF"));
             Channel = factory.CreateChannel();
         }
     }
