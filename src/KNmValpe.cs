@@ -129,10 +129,8 @@ namespace KNmValpeBD
 
             object[] arrParams;
 
-            // The DBNull test can never be true here, because DBNull has already been replaced
-            // above. Any value that is not an array is wrapped as a single element, so 5 becomes {
-            // 5 }.
-            if (Params is object[] && (!(Params is DBNull)))
+            // Any value that is not an array is wrapped as a single element, so 5 becomes { 5 }.
+            if (Params is object[])
             {
                 arrParams = (object[])Params;
             }
@@ -249,8 +247,7 @@ namespace KNmValpeBD
         {
             try
             {
-                object kResult = com.AS_GetParams(ProviderName, ref OwnerData);
-                return kResult;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -336,8 +333,7 @@ namespace KNmValpeBD
                 object[] objProb = (object[])p_data_in;
 
                 object[] objSal;
-                int intSal;
-                intSal = com.ProgramLogin(objProb, out objSal, out p_txtError);
+                int intSal = com.ProgramLogin(objProb, out objSal, out p_txtError);
                 p_data_out = objSal;
 
                 return intSal;
@@ -375,7 +371,7 @@ namespace KNmValpeBD
 
             // DBNull becomes { "" }. Any other value must be an object[], and the cast sits
             // outside the try, so a bad type is not wrapped as a COMException.
-            if (pDataIN is DBNull == true)
+            if (pDataIN is DBNull)
             {
                 objIn = new object[1];
                 objIn[0] = "";
@@ -389,8 +385,7 @@ namespace KNmValpeBD
             {
 
                 object[] objSal;
-                int intSal;
-                intSal = com.Generic(objIn, out objSal);
+                int intSal = com.Generic(objIn, out objSal);
                 pDataOUT = objSal;
 
                 return intSal;
@@ -499,9 +494,7 @@ namespace KNmValpeBD
             {
                 object[] objPro = (object[])pDataIN;
 
-                int intRes = com.GenerarRMT(objPro);
-
-                return intRes;
+                return com.GenerarRMT(objPro);
             }
             catch (System.ServiceModel.FaultException ex)
             {
