@@ -12,8 +12,6 @@ namespace KNmValpeBD
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [Guid("11979278-50BB-40D7-A748-8395E8F80BC1")]
     [ProgId("KNmValpeBD.KNmValpe")]
-
-
     public class KNmValpe : IKNmValpe, Midas.IAppServer, IDisposable
     {
         /// <summary>
@@ -330,10 +328,10 @@ namespace KNmValpeBD
                 // here, and the general catch turns that into a COMException.
                 g_data_in = p_data_in;
 
-                object[] objProb = (object[])p_data_in;
+                object[] objPro = (object[])p_data_in;
 
                 object[] objSal;
-                int intSal = com.ProgramLogin(objProb, out objSal, out p_txtError);
+                int intSal = com.ProgramLogin(objPro, out objSal, out p_txtError);
                 p_data_out = objSal;
 
                 return intSal;
@@ -546,9 +544,9 @@ namespace KNmValpeBD
             {
                 object[] arrIn = (object[])pDataIN;
 
-                object[] arrToO;
-                int intSal = com.EjecutarSQL(arrIn, out arrToO, out pStError);
-                pDataOUT = arrToO;
+                object[] arrOut;
+                int intSal = com.EjecutarSQL(arrIn, out arrOut, out pStError);
+                pDataOUT = arrOut;
 
                 return intSal;
             }
@@ -563,9 +561,9 @@ namespace KNmValpeBD
                 // not turned into COMException.
                 object[] arrIn = (object[])pDataIN;
 
-                object[] arrToO;
-                int intSal = com.EjecutarSQL(arrIn, out arrToO, out pStError);
-                pDataOUT = arrToO;
+                object[] arrOut;
+                int intSal = com.EjecutarSQL(arrIn, out arrOut, out pStError);
+                pDataOUT = arrOut;
 
                 return intSal;
             }
@@ -609,7 +607,6 @@ namespace KNmValpeBD
     /// </summary>
     [ComVisible(true)]
     [Guid("068CC254-3DA1-41BC-BCC2-0B18175FE06F")]
-
     public interface IKNmValpe
     {
         void Set_Appserver(string host, string port);
